@@ -67,6 +67,55 @@ namespace Dofus210Launcher {
       } catch (Exception e) { Log.Write("heros.log", "AYK illisible : " + e.Message); return null; }
     }
 
+    // Relais de connexion du client Heros : le compte est lu dans son paquet d'identification (le
+    // deuxieme), et l'AYK du serveur est remplace par un relais de jeu local (Rewrite).
+    public static void StartLoginRelay(Config cfg) {
+      TcpListener l;
+      try { l = new TcpListener(IPAddress.Loopback, cfg.LoginPort); l.Start(); }
+      catch (Exception e) { Log.Write("heros.log", "relais de connexion impossible : " + e.Message); return; }
+      new Thread(delegate () {
+        while (true) {
+          TcpClient c;
+          try { c = l.AcceptTcpClient(); } catch { break; }
+          new Thread(delegate () { LoginSession(c, cfg.ServerIp, cfg.LoginPort); }) { IsBackground = true }.Start();
+        }
+      }) { IsBackground = true }.Start();
+    }
+
+    static void LoginSession(TcpClient c, string host, int port) {
+      string account = null;
+      try {
+        using (var r = new TcpClient()) {
+          r.Connect(host, port);
+          Stream cs = c.GetStream(), ss = r.GetStream();
+          new Thread(delegate () {
+            int count = 0;
+            try {
+              Packets(cs, delegate (byte[] m) {
+                if (++count == 2) { string t = Encoding.UTF8.GetString(m, 0, m.Length - 1); int nl = t.IndexOf('\n'); account = nl >= 0 ? t.Substring(0, nl) : t; }
+                ss.Write(m, 0, m.Length);
+              });
+            } catch { }
+            try { r.Close(); c.Close(); } catch { }
+          }) { IsBackground = true }.Start();
+          Packets(ss, delegate (byte[] m) {
+            string t = Encoding.UTF8.GetString(m, 0, m.Length - 1);
+            string w = t.StartsWith("AYK") ? Rewrite(t, account) : null;
+            if (w != null) m = Encoding.UTF8.GetBytes(w + "\0");
+            cs.Write(m, 0, m.Length);
+          });
+        }
+      } catch (Exception e) { Log.Write("heros.log", "relais de connexion : " + e.Message); }
+      try { c.Close(); } catch { }
+    }
+
+    // Passe un par un les paquets termines par un octet nul, terminateur compris.
+    static void Packets(Stream s, Action<byte[]> each) {
+      var buf = new byte[16 * 1024]; var line = new List<byte>(); int n;
+      while ((n = s.Read(buf, 0, buf.Length)) > 0)
+        for (int i = 0; i < n; i++) { line.Add(buf[i]); if (buf[i] == 0) { each(line.ToArray()); line.Clear(); } }
+    }
+
     /// <summary>
     /// The forwarding thread and Send both write to the server stream. The lock keeps one packet
     /// from interleaving with another.

@@ -333,7 +333,22 @@ namespace Dofus210Launcher
             Build();
         }
 
-        public void FillFiche(byte[] d) { }
+        /// <summary>
+        /// Character sheet (answer to ".heros voir"): UTF-8 name, u16 stat and spell points, six
+        /// u16 stats. The row of that name is updated and selected, as a click on its card does.
+        /// </summary>
+        public void FillFiche(byte[] d)
+        {
+            int p = 0;
+            string name = RU(d, ref p);
+            var r = rows.Find(x => x.Name == name);
+            if (r == null) return;
+            r.StatsPts = RS(d, ref p); r.SpellPts = RS(d, ref p);
+            for (int k = 0; k < 6; k++) r.St[k] = RS(d, ref p);
+            selected = r.Name;
+            for (int i = 0; i < 6; i++) pending[i] = 0;
+            Build();
+        }
 
         void Build()
         {
