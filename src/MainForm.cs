@@ -14,7 +14,7 @@ namespace Dofus210Launcher
     class MainForm : Form
     {
         readonly Config cfg = Config.Load();
-        readonly List<Account> accounts = new List<Account>();
+        internal readonly List<Account> accounts = new List<Account>();
         readonly ListBox list = new ListBox();
         GameForm game;
 
@@ -94,7 +94,7 @@ namespace Dofus210Launcher
             RefreshList();
         }
 
-        void SaveAccounts()
+        internal void SaveAccounts()
         {
             try
             {
@@ -121,7 +121,7 @@ namespace Dofus210Launcher
         }
 
         /// <summary>Ajoute un client pour ce compte (null : connexion a la main) ; false si ce compte tourne deja.</summary>
-        bool Play(Account a)
+        internal bool Play(Account a)
         {
             if (a != null && game != null && !game.IsDisposed && game.HasAccount(a.User.Trim().ToLowerInvariant()))
                 return false;

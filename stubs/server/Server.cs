@@ -110,24 +110,24 @@ static class Server {
     // auth : 4 (ticket) -> 42 (serveur monde) pour un ticket donne par le site, sinon 20 ; puis ferme
     static void Auth(TcpClient c) {
         Stream s = c.GetStream();
-        byte[] d = Read(s, out int id);
+        byte[] d = Wire.Read(s, out int id);
         int p = 0;
-        string ticket = id == 4 ? RU(d, ref p) : null;
+        string ticket = id == 4 ? Wire.RU(d, ref p) : null;
         bool known;
         lock (sync) known = ticket != null && tickets.ContainsKey(ticket);
         Console.WriteLine("auth : message " + id + (known ? ", ticket accepte" : ", ticket refuse"));
-        if (known) Write(s, 42, Fields(new[] { "h:1", "s:" + address, "h:" + worldPort, "b:1", "s:" + ticket }, ""));
-        else Write(s, 20, new byte[0]);
+        if (known) Wire.Write(s, 42, Fields(new[] { "h:1", "s:" + address, "h:" + worldPort, "b:1", "s:" + ticket }, ""));
+        else Wire.Write(s, 20, new byte[0]);
     }
 
     // monde : 110 (langue, ticket) -> 153 (personnage du compte), les reponses @select, puis
     // une reponse a chaque commande 861
     static void World(TcpClient c) {
         Stream s = c.GetStream();
-        byte[] d = Read(s, out int id);
+        byte[] d = Wire.Read(s, out int id);
         int p = 0;
         string login = null;
-        if (id == 110) { RU(d, ref p); lock (sync) tickets.TryGetValue(RU(d, ref p), out login); }
+        if (id == 110) { Wire.RU(d, ref p); lock (sync) tickets.TryGetValue(Wire.RU(d, ref p), out login); }
         if (login == null) { Console.WriteLine("monde : connexion refusee (message " + id + ")"); return; }
         Account a = accounts[login];
         Session session = new Session { Login = login, Stream = s };
@@ -137,10 +137,10 @@ static class Server {
         lock (sync) sessions.Add(session);
         try {
             while (true) {
-                d = Read(s, out id);
+                d = Wire.Read(s, out id);
                 p = 0;
                 if (id != 861) { Console.WriteLine("monde : " + login + " message " + id); continue; }
-                string command = RU(d, ref p);
+                string command = Wire.RU(d, ref p);
                 Console.WriteLine("monde : " + login + " commande " + command);
                 Answer(session, command);
             }
@@ -211,7 +211,7 @@ static class Server {
         Console.WriteLine("console : message " + f[1] + " envoye a " + n + " session(s)");
     }
 
-    static void Send(Session s, int id, byte[] payload) { lock (s.Stream) Write(s.Stream, id, payload); }
+    static void Send(Session s, int id, byte[] payload) { lock (s.Stream) Wire.Write(s.Stream, id, payload); }
 
     // champs b:N u8, h:N u16, i:N i32, s:TEXTE chaine UTF ; $1 est la suite de la commande, \t une tabulation
     static byte[] Fields(IEnumerable<string> fields, string rest) {
@@ -227,33 +227,4 @@ static class Server {
         }
         return m.ToArray();
     }
-
-    static void Write(Stream s, int id, byte[] payload) {
-        int n = payload.Length == 0 ? 0 : payload.Length < 0x100 ? 1 : payload.Length < 0x10000 ? 2 : 3;
-        MemoryStream m = new MemoryStream();
-        m.WriteByte((byte)((id << 2 | n) >> 8)); m.WriteByte((byte)(id << 2 | n));
-        for (int i = n - 1; i >= 0; i--) m.WriteByte((byte)(payload.Length >> (8 * i)));
-        m.Write(payload, 0, payload.Length);
-        s.Write(m.ToArray(), 0, (int)m.Length);
-    }
-
-    static byte[] Read(Stream s, out int id) {
-        byte[] h = Bytes(s, 2);
-        id = ((h[0] << 8) | h[1]) >> 2;
-        int len = 0;
-        foreach (byte b in Bytes(s, h[1] & 3)) len = (len << 8) | b;
-        return Bytes(s, len);
-    }
-
-    static byte[] Bytes(Stream s, int n) {
-        byte[] b = new byte[n];
-        for (int got = 0; got < n; ) {
-            int r = s.Read(b, got, n - got);
-            if (r <= 0) throw new EndOfStreamException("client parti");
-            got += r;
-        }
-        return b;
-    }
-
-    static string RU(byte[] d, ref int p) { int n = (d[p] << 8) | d[p + 1]; string s = Encoding.UTF8.GetString(d, p + 2, n); p += 2 + n; return s; }
 }
