@@ -131,7 +131,7 @@ namespace Dofus210Launcher
                 game.ShowLauncher = delegate { Show(); Activate(); };
                 game.SendCommand = Relay.Send;
                 Relay.Game = game;
-                game.FormClosed += delegate { Show(); Activate(); };
+                game.FormClosed += delegate { if (!IsDisposed) { Show(); Activate(); } };
             }
             game.Show();
             Hide();
