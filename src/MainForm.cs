@@ -47,8 +47,9 @@ namespace Dofus210Launcher
             {
                 int i = list.SelectedIndex;
                 if (i < 0) return;
+                // l'onglet ouvert garde ce meme objet : on change ses champs
                 Account a = Edit(accounts[i]);
-                if (a != null) { accounts[i] = a; SaveAccounts(); }
+                if (a != null) { accounts[i].Label = a.Label; accounts[i].User = a.User; accounts[i].Password = a.Password; SaveAccounts(); }
             });
             AddButton(buttons, "Retirer", delegate
             {

@@ -140,12 +140,12 @@ namespace Dofus210Launcher {
             } catch { }
         }
 
-        // commande tapee pour le client de ce PID (ou le seul client connecte)
+        // commande tapee pour le client de ce PID (ou le seul client connecte, si son PID est inconnu)
         public static bool Send(int pid, string command) {
             Session s = null;
             lock (sync) {
                 foreach (Session x in sessions) if (x.Pid == pid) s = x;
-                if (s == null && sessions.Count == 1) s = sessions[0];
+                if (s == null && sessions.Count == 1 && sessions[0].Pid == 0) s = sessions[0];
             }
             if (s == null) return false;
             try {

@@ -65,17 +65,5 @@ namespace Dofus210Launcher.Tests
             Assert.Equal("original", File.ReadAllText(Path.Combine(backup, "DofusInvoker.swf")));
             Assert.False(File.Exists(Path.Combine(backup, "log4as.xml")));
         }
-
-        [Fact]
-        public void ClientOptionFileFollowsTheDeathAnimationSetting()
-        {
-            string dir = H.TempDir(), option = Path.Combine(dir, "bellezo_noanim.txt");
-            var c = new Config { ClientExe = Path.Combine(dir, "Dofus.exe"), NoDeathAnim = true };
-            c.ApplyClientOptions();
-            Assert.True(File.Exists(option));
-            c.NoDeathAnim = false;
-            c.ApplyClientOptions();
-            Assert.False(File.Exists(option));
-        }
     }
 }

@@ -114,6 +114,84 @@ namespace Dofus210Launcher.Tests
         }
 
         [Fact]
+        public void BestiaryFiltersOpensSheetsAndSearchesItems()
+        {
+            var sent = new List<string>();
+            GameForm g = Game(sent);
+            g.OnLauncherMessage(0, 16009, H.Payload((short)3, "101\tBouftou\t1\t5\tBouftous\t0\t1",
+                "103\tBouftou Royal\t40\t40\tBouftous\t1\t1", "201\tTofu\t1\t5\tTofus\t0\t0"));
+            BestiaryForm b = H.Form<BestiaryForm>();
+            ListView[] views = H.All(b).OfType<ListView>().ToArray();
+            ListView list = views[3];
+            ComboBox race = H.All(b).OfType<ComboBox>().First(), mode = H.All(b).OfType<ComboBox>().Last();
+            TextBox search = H.All(b).OfType<TextBox>().Single();
+            Assert.Equal(3, list.Items.Count);
+            race.SelectedItem = "Tofus";
+            Assert.Equal(new[] { "Tofu" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
+            race.SelectedIndex = 0;
+            search.Text = "ROYAL";
+            Assert.Equal("Boss", list.Items.Cast<ListViewItem>().Single().SubItems[2].Text);
+            search.Text = "";
+            list.Items[0].Selected = true;
+            Assert.Equal(".bestiaire_ui 101", sent.Last());
+            // a late sheet of another monster is dropped
+            g.OnLauncherMessage(0, 16010, H.Payload((short)103, (short)1, "H\tBouftou Royal\tBouftous\t1"));
+            Assert.EndsWith("(chargement...)", H.All(b).OfType<Label>().First(l => l.Text.StartsWith("Bouftou")).Text);
+            g.OnLauncherMessage(0, 16010, H.Payload((short)101, (short)5, "H\tBouftou\tBouftous\t0", "K\t10\t30",
+                "G\t1\t30\t5\t3\t10", "D\tLaine\t1\t10\t12\t14\t16\t18\t100\t0", "Z\tChamps d'Astrub"));
+            Assert.Contains(H.All(b).OfType<Label>(), l => l.Text == "Bouftou\nBouftous   -   Kamas : 10 - 30");
+            Assert.Single(views[0].Items);
+            Assert.Equal(new[] { "Laine", "10", "12", "14", "16", "18", "100", "-" }, views[1].Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text));
+            Assert.Equal("Champs d'Astrub", views[2].Items[0].Text);
+            mode.SelectedIndex = 1;
+            search.Text = "laine";
+            H.Until(() => sent.Last() == ".bestiaire_ui objet laine");
+            g.OnLauncherMessage(0, 16011, H.Payload((short)1, "101\tBouftou\tLaine\t10\t18\tx"));
+            Assert.Equal(new[] { "Laine", "Bouftou", "10-18" }, list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text));
+            g.Close();
+        }
+
+        [Fact]
+        public void TeamButtonsSwitchTheCharacterAndItsClientRestarts()
+        {
+            var sent = new List<string>();
+            string pids = Path.Combine(H.TempDir(), "pids");
+            var g = new GameForm(new Config { TicketUrl = "none" });
+            g.SendCommand = delegate (int pid, string cmd) { sent.Add(cmd); return true; };
+            g.Show();
+            g.AddClient(H.Script("#!/bin/sh\necho $$ >> " + pids + "\nexec sleep 60\n"), new Account("", "alice", "secret"));
+            g.OnLauncherMessage(0, 16001, H.Payload((short)2, "Bobette", (short)110, "Carlo", (short)95));
+            Button[] team = H.All(g).OfType<Button>().Where(b => b.Text.StartsWith("\u21c4")).ToArray();
+            Assert.Equal(new[] { "\u21c4 Bobette (110)", "\u21c4 Carlo (95)" }, team.Select(b => b.Text));
+            team[1].PerformClick();
+            Assert.Equal(new[] { ".heros jouer Carlo" }, sent);
+            g.OnLauncherMessage(0, 16002, H.Payload("Carlo"));
+            Assert.Contains(H.All(g).OfType<Button>(), b => b.Text == "1. Carlo");
+            Assert.DoesNotContain(H.All(g).OfType<Button>(), b => b.Text.StartsWith("\u21c4"));
+            H.Until(() => File.Exists(pids) && File.ReadAllLines(pids).Length == 2);
+            int first = int.Parse(File.ReadAllLines(pids)[0]);
+            H.Until(() => !System.Diagnostics.Process.GetProcesses().Any(x => x.Id == first));
+            Assert.Equal(1, g.Count);
+            g.Close();
+        }
+
+        [Fact]
+        public void ServerDeathAnimationSettingIsSavedAndDrivesTheOptionFile()
+        {
+            string dir = H.TempDir(), option = Path.Combine(dir, "bellezo_noanim.txt");
+            var g = new GameForm(new Config { ClientExe = Path.Combine(dir, "Dofus.exe") });
+            g.OnLauncherMessage(0, 16008, new byte[] { 1 });
+            Assert.True(Config.Load().NoDeathAnim);
+            Assert.True(File.Exists(option));
+            g.OnLauncherMessage(0, 16008, new byte[] { 0 });
+            Assert.False(Config.Load().NoDeathAnim);
+            Assert.False(File.Exists(option));
+            File.Delete(Config.UserFilePath);
+            g.Show();
+            g.Close();
+        }
+
+        [Fact]
         public void AutoLoginTextBeforeTheWindowExistsIsIgnored()
         {
             var g = new GameForm(new Config());

@@ -44,6 +44,8 @@ namespace Dofus210Launcher.Tests
             Stream child = world.AcceptTcpClient().GetStream();
             H.Read(child, out id);
             Assert.Equal(110, id);
+            // the lone session's PID is known: a command for another PID does not reach it
+            Assert.False(Relay.Send(Process.GetCurrentProcess().Id, ".banque"));
             var own = new TcpClient("127.0.0.1", 25557);
             Stream mine = world.AcceptTcpClient().GetStream();
 
@@ -61,6 +63,7 @@ namespace Dofus210Launcher.Tests
             Assert.Equal(861, id);
             g.RunCommand(".heros tous");
             Assert.Equal(H.Payload(".heros tous", (byte)0), H.Read(child, out id));
+            Assert.Equal(861, id);
             own.Close();
             g.Close();
             Relay.Game = null;
