@@ -11,12 +11,12 @@ namespace Dofus210Launcher.Tests
 {
     public class FormsTests
     {
-        static GameForm Game(List<string> sent)
+        static GameForm Game(List<string> sent, string client = null)
         {
             var g = new GameForm(new Config { TicketUrl = "none" });
             g.SendCommand = delegate (int pid, string cmd) { sent.Add(cmd); return true; };
             g.Show();
-            g.AddClient(H.SleepingClient(), new Account("", "alice", "secret"));
+            g.AddClient(client ?? H.SleepingClient(), new Account("", "alice", "secret"));
             return g;
         }
 
@@ -156,10 +156,7 @@ namespace Dofus210Launcher.Tests
         {
             var sent = new List<string>();
             string pids = Path.Combine(H.TempDir(), "pids");
-            var g = new GameForm(new Config { TicketUrl = "none" });
-            g.SendCommand = delegate (int pid, string cmd) { sent.Add(cmd); return true; };
-            g.Show();
-            g.AddClient(H.Script("#!/bin/sh\necho $$ >> " + pids + "\nexec sleep 60\n"), new Account("", "alice", "secret"));
+            GameForm g = Game(sent, H.Script("#!/bin/sh\necho $$ >> " + pids + "\nexec sleep 60\n"));
             g.OnLauncherMessage(0, 16001, H.Payload((short)2, "Bobette", (short)110, "Carlo", (short)95));
             Button[] team = H.All(g).OfType<Button>().Where(b => b.Text.StartsWith("\u21c4")).ToArray();
             Assert.Equal(new[] { "\u21c4 Bobette (110)", "\u21c4 Carlo (95)" }, team.Select(b => b.Text));
