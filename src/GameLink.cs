@@ -51,8 +51,8 @@ namespace Dofus210Launcher {
         new Thread(delegate () {
           try {
             // Le jeu se connecte aussitot apres l'AYK : on ne garde pas le port
-            // ouvert indefiniment.
-            l.Server.ReceiveTimeout = 60000;
+            // ouvert indefiniment (une minute au plus).
+            if (!l.Server.Poll(60000000, SelectMode.SelectRead)) throw new TimeoutException("le jeu ne s'est pas connecte");
             // The listener stops after the first accept, so each relay serves exactly one game
             // connection.
             TcpClient game = l.AcceptTcpClient(); l.Stop();
@@ -123,10 +123,11 @@ namespace Dofus210Launcher {
     private readonly object writeLock = new object();
 
     void Run(TcpClient c, string host, int port) {
-      var r = new TcpClient(); r.NoDelay = true; c.NoDelay = true; r.Connect(host, port);
+      var r = new TcpClient(); r.NoDelay = true; c.NoDelay = true;
+      try { r.Connect(host, port); } catch { Stop(c, r); throw; }
       server = r.GetStream(); var cs = c.GetStream();
-      // The session is listed only once the real server is connected. A failed connect throws into
-      // the caller's catch, so the session is never listed.
+      // The session is listed only once the real server is connected. A failed connect closes both
+      // sides and throws into the caller's catch, so the session is never listed.
       lock (All) All.Add(this);
       Log.Write("heros.log", "session de jeu ouverte (" + Account + ")");
       // Ce que le jeu envoie remonte vers le serveur, sauf la commande Heros.

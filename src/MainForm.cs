@@ -163,8 +163,10 @@ namespace Dofus210Launcher
             };
             f.Controls.Add(ok); f.Controls.Add(cancel);
             f.AcceptButton = ok; f.CancelButton = cancel;
-            if (f.ShowDialog(this) != DialogResult.OK) return null;
-            return new Account(label.Text.Trim(), user.Text.Trim(), pass.Text);
+            if (f.ShowDialog(this) != DialogResult.OK) { f.Dispose(); return null; }
+            Account r = new Account(label.Text.Trim(), user.Text.Trim(), pass.Text);
+            f.Dispose();
+            return r;
         }
 
         static TextBox Field(Form f, string text, int y, string value)

@@ -63,11 +63,12 @@ namespace Dofus210Launcher {
             c.Location = new Point(280, 208); c.Size = new Size(90, 28);
             f.Controls.Add(ok); f.Controls.Add(c); f.CancelButton = c;
 
-            if (f.ShowDialog(owner) != DialogResult.OK) return false;
+            if (f.ShowDialog(owner) != DialogResult.OK) { f.Dispose(); return false; }
             cfg.SwitchKey = chosen;
             cfg.MonsterKey = chosen2;
             cfg.NamesKey = chosen3;
             cfg.NoDeathAnim = chk.Checked;
+            f.Dispose();
             // Saving and applying run only after OK, with the stored settings written before the
             // client options.
             cfg.SaveUserSettings();

@@ -15,24 +15,33 @@ namespace Dofus210Launcher {
         static bool started;
         public static void Start(int enginePort, int clientPort) {
             lock (sync) { if (started) return; started = true; }
+            TcpListener engine = null;
             try {
-                Accept(enginePort, true);
+                engine = Accept(enginePort, true);
                 Accept(clientPort, false);
                 Log.Write("connexion.log", "son : hub actif (" + enginePort + "/" + clientPort + ")");
-            } catch (Exception ex) { Log.Write("connexion.log", "son : hub impossible : " + ex.Message); }
+            } catch (Exception ex) {
+                // un port pris : rien ne reste ouvert, le prochain Start reessaie
+                if (engine != null) engine.Stop();
+                lock (sync) started = false;
+                Log.Write("connexion.log", "son : hub impossible : " + ex.Message);
+            }
         }
-        static void Accept(int port, bool isReg) {
+        static TcpListener Accept(int port, bool isReg) {
             TcpListener l = new TcpListener(IPAddress.Loopback, port);
             l.Start();
             new Thread(delegate() {
                 while (true) {
                     Socket s;
                     try { s = l.AcceptSocket(); } catch { break; }
+                    // un pair qui ne lit plus fait echouer l'envoi au bout de 2 s et il est lache,
+                    // au lieu de bloquer le hub entier sous le verrou
+                    s.SendTimeout = 2000;
                     lock (sync) {
                         if (isReg) {
                             try { if (reg != null) reg.Close(); } catch { }
                             reg = s;
-                            foreach (byte[] b in pending) { try { s.Send(b); } catch { } }
+                            try { foreach (byte[] b in pending) s.Send(b); } catch { }
                             pending.Clear();
                         } else clients.Add(s);
                     }
@@ -41,6 +50,7 @@ namespace Dofus210Launcher {
                     new Thread(delegate() { Pump(ss, isReg); }) { IsBackground = true }.Start();
                 }
             }) { IsBackground = true }.Start();
+            return l;
         }
         static void Pump(Socket from, bool isReg) {
             byte[] buf = new byte[65536];
@@ -55,7 +65,7 @@ namespace Dofus210Launcher {
                             Socket[] cs = clients.ToArray();
                             foreach (Socket c in cs) { try { c.Send(copy); } catch { clients.Remove(c); } }
                         } else if (reg != null && reg.Connected) {
-                            try { reg.Send(copy); } catch { }
+                            try { reg.Send(copy); } catch { reg.Close(); reg = null; }
                         } else if (pending.Count < 2000) {
                             pending.Add(copy);
                         }
