@@ -35,7 +35,6 @@ namespace Dofus210Launcher {
     // « AYK127.0.0.1:<port relais><suite de l'AYK> » et toute la connexion au jeu passe par ici.
     public static string Rewrite(string ayk, string account) {
       try {
-        var ctx = new { account = account };
         string s = ayk.Substring(3);
         int semi = s.IndexOf(';');
         string addr = semi >= 0 ? s.Substring(0, semi) : s;
@@ -59,7 +58,7 @@ namespace Dofus210Launcher {
             // Zero removes any timeout, so an idle game session is never cut by the relay.
             game.Client.ReceiveTimeout = 0; game.ReceiveTimeout = 0;
             // game : le client du jeu, relaye vers le vrai serveur.
-            new GameLink { Account = ctx.account }.Run(game, host, port);
+            new GameLink { Account = account }.Run(game, host, port);
           } catch (Exception e) { Log.Write("heros.log", "relais jeu : " + e.Message); try { l.Stop(); } catch { } }
         }) { IsBackground = true }.Start();
         // Le jeu se connecte au relais local au lieu du serveur.
@@ -154,7 +153,6 @@ namespace Dofus210Launcher {
       }) { IsBackground = true }.Start();
 
       var buffer = new byte[16 * 1024]; var pending = new List<byte>();
-      Encoding latin = Encoding.UTF8;
       try {
         int n;
         while ((n = server.Read(buffer, 0, buffer.Length)) > 0) {
@@ -163,7 +161,7 @@ namespace Dofus210Launcher {
           for (int i = 0; i < n; i++) {
             if (buffer[i] == 0) {
               // A packet that fails to parse is ignored and the relay keeps going.
-              try { Observe(latin.GetString(pending.ToArray()).Trim('\n', '\r')); } catch { }
+              try { Observe(Encoding.UTF8.GetString(pending.ToArray()).Trim('\n', '\r')); } catch { }
               pending.Clear();
             } else pending.Add(buffer[i]);
           }
