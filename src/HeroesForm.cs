@@ -47,10 +47,10 @@ namespace Dofus210Launcher {
       // The list is polled every second because sessions raise no change events. This Windows
       // Forms timer ticks on the UI thread, so the list can be updated directly.
       timer = new Timer { Interval = 1000 };
-      timer.Tick += delegate (object sender, EventArgs e) { Refresh2(); };
+      timer.Tick += delegate (object sender, EventArgs e) { RefreshList(); };
       timer.Start();
       FormClosing += delegate (object sender, FormClosingEventArgs e) { timer.Stop(); };
-      Refresh2();
+      RefreshList();
     }
 
     private void Add(FlowLayoutPanel bar, string label, string cmd, string tip) {
@@ -74,7 +74,7 @@ namespace Dofus210Launcher {
     }
 
     // Recharge la liste sans faire clignoter et en gardant la selection.
-    private void Refresh2() {
+    private void RefreshList() {
       // The selection is restored by reference, so it is lost once that session has closed.
       GameLink sel = list.SelectedItems.Count > 0 ? (GameLink)list.SelectedItems[0].Tag : null;
       GameLink[] all = GameLink.Snapshot();
