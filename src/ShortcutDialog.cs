@@ -22,51 +22,51 @@ namespace Dofus210Launcher {
             f.Font = new Font("Segoe UI", 9.5f);
             f.KeyPreview = true;
 
-            var t = new TextBox(); t.ReadOnly = true; t.Text = cfg.SwitchKey.ToString();
-            var lbl = new Label(); lbl.Text = "Touche (a maintenir) pour afficher les monstres de la map :";
-            lbl.AutoSize = true; lbl.Location = new Point(12, 14); f.Controls.Add(lbl);
+            var switchBox = new TextBox(); switchBox.ReadOnly = true; switchBox.Text = cfg.SwitchKey.ToString();
+            var monsterLabel = new Label(); monsterLabel.Text = "Touche (a maintenir) pour afficher les monstres de la map :";
+            monsterLabel.AutoSize = true; monsterLabel.Location = new Point(12, 14); f.Controls.Add(monsterLabel);
 
-            var t2 = new TextBox(); t2.ReadOnly = true; t2.Text = cfg.MonsterKey.ToString();
-            t2.Location = new Point(12, 40); t2.Width = 200; t2.TextAlign = HorizontalAlignment.Center; f.Controls.Add(t2);
+            var monsterBox = new TextBox(); monsterBox.ReadOnly = true; monsterBox.Text = cfg.MonsterKey.ToString();
+            monsterBox.Location = new Point(12, 40); monsterBox.Width = 200; monsterBox.TextAlign = HorizontalAlignment.Center; f.Controls.Add(monsterBox);
 
-            var lbl3 = new Label(); lbl3.Text = "Touche du jeu \"afficher les noms\" (maintenir = afficher) :";
-            lbl3.AutoSize = true; lbl3.Location = new Point(12, 72); f.Controls.Add(lbl3);
-            var t3 = new TextBox(); t3.ReadOnly = true; t3.Text = cfg.NamesKey.ToString();
-            t3.Location = new Point(12, 98); t3.Width = 200; t3.TextAlign = HorizontalAlignment.Center; f.Controls.Add(t3);
-            var lbl2 = new Label(); lbl2.Text = "Clique dans une case puis appuie sur la touche voulue.";
-            lbl2.AutoSize = true; lbl2.ForeColor = Color.Gray; lbl2.Location = new Point(12, 130); f.Controls.Add(lbl2);
+            var namesLabel = new Label(); namesLabel.Text = "Touche du jeu \"afficher les noms\" (maintenir = afficher) :";
+            namesLabel.AutoSize = true; namesLabel.Location = new Point(12, 72); f.Controls.Add(namesLabel);
+            var namesBox = new TextBox(); namesBox.ReadOnly = true; namesBox.Text = cfg.NamesKey.ToString();
+            namesBox.Location = new Point(12, 98); namesBox.Width = 200; namesBox.TextAlign = HorizontalAlignment.Center; f.Controls.Add(namesBox);
+            var hintLabel = new Label(); hintLabel.Text = "Clique dans une case puis appuie sur la touche voulue.";
+            hintLabel.AutoSize = true; hintLabel.ForeColor = Color.Gray; hintLabel.Location = new Point(12, 130); f.Controls.Add(hintLabel);
 
             // Picks are held in locals, so Cancel or closing the window leaves cfg unchanged.
-            Keys chosen = cfg.SwitchKey, chosen2 = cfg.MonsterKey, chosen3 = cfg.NamesKey;
-            t3.KeyDown += delegate(object s3, KeyEventArgs e) {
+            Keys switchKey = cfg.SwitchKey, monsterKey = cfg.MonsterKey, namesKey = cfg.NamesKey;
+            namesBox.KeyDown += delegate(object sender, KeyEventArgs e) {
                 // Modifiers, Enter and Escape are never recorded. Escape is left unhandled so it
                 // can still reach the cancel button.
                 if (e.KeyCode == Keys.ControlKey || e.KeyCode == Keys.ShiftKey || e.KeyCode == Keys.Menu || e.KeyCode == Keys.Return || e.KeyCode == Keys.Escape) return;
                 // KeyCode has no modifier bits, so Ctrl+M stores M. SuppressKeyPress keeps the
                 // typed character out of the box, which shows the Keys name instead, such as "F1".
-                chosen3 = e.KeyCode; t3.Text = e.KeyCode.ToString(); e.SuppressKeyPress = true; e.Handled = true;
+                namesKey = e.KeyCode; namesBox.Text = e.KeyCode.ToString(); e.SuppressKeyPress = true; e.Handled = true;
             };
-            t2.KeyDown += delegate(object s2, KeyEventArgs e) {
+            monsterBox.KeyDown += delegate(object sender, KeyEventArgs e) {
                 if (e.KeyCode == Keys.ControlKey || e.KeyCode == Keys.ShiftKey || e.KeyCode == Keys.Menu || e.KeyCode == Keys.Return || e.KeyCode == Keys.Escape) return;
-                chosen2 = e.KeyCode; t2.Text = e.KeyCode.ToString(); e.SuppressKeyPress = true; e.Handled = true;
+                monsterKey = e.KeyCode; monsterBox.Text = e.KeyCode.ToString(); e.SuppressKeyPress = true; e.Handled = true;
             };
-            t.KeyDown += delegate(object s, KeyEventArgs e) {
+            switchBox.KeyDown += delegate(object sender, KeyEventArgs e) {
                 if (e.KeyCode == Keys.ControlKey || e.KeyCode == Keys.ShiftKey || e.KeyCode == Keys.Menu || e.KeyCode == Keys.Return || e.KeyCode == Keys.Escape) return;
-                chosen = e.KeyCode; t.Text = e.KeyCode.ToString(); e.SuppressKeyPress = true; e.Handled = true;
+                switchKey = e.KeyCode; switchBox.Text = e.KeyCode.ToString(); e.SuppressKeyPress = true; e.Handled = true;
             };
             var chk = new CheckBox(); chk.Text = "Desactiver les animations de mort des monstres"; chk.AutoSize = true;
             chk.Location = new Point(12, 162); chk.Checked = cfg.NoDeathAnim; f.Controls.Add(chk);
 
             var ok = new Button(); ok.Text = "Enregistrer"; ok.DialogResult = DialogResult.OK;
             ok.Location = new Point(184, 208); ok.Size = new Size(90, 28);
-            var c = new Button(); c.Text = "Annuler"; c.DialogResult = DialogResult.Cancel;
-            c.Location = new Point(280, 208); c.Size = new Size(90, 28);
-            f.Controls.Add(ok); f.Controls.Add(c); f.CancelButton = c;
+            var cancel = new Button(); cancel.Text = "Annuler"; cancel.DialogResult = DialogResult.Cancel;
+            cancel.Location = new Point(280, 208); cancel.Size = new Size(90, 28);
+            f.Controls.Add(ok); f.Controls.Add(cancel); f.CancelButton = cancel;
 
             if (f.ShowDialog(owner) != DialogResult.OK) { f.Dispose(); return false; }
-            cfg.SwitchKey = chosen;
-            cfg.MonsterKey = chosen2;
-            cfg.NamesKey = chosen3;
+            cfg.SwitchKey = switchKey;
+            cfg.MonsterKey = monsterKey;
+            cfg.NamesKey = namesKey;
             cfg.NoDeathAnim = chk.Checked;
             f.Dispose();
             // Saving and applying run only after OK, with the stored settings written before the
