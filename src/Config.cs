@@ -77,9 +77,9 @@ namespace Dofus210Launcher
                 try
                 {
                     string clientDir = Path.GetDirectoryName(c.ClientExe) ?? "";
-                    string bg = Path.Combine(Path.Combine(BaseDir, clientDir),
+                    string heroesExe = Path.Combine(Path.Combine(BaseDir, clientDir),
                         @"heroes\runtime\Dofus Retro.exe");
-                    if (File.Exists(bg)) c.HeroesExe = bg;
+                    if (File.Exists(heroesExe)) c.HeroesExe = heroesExe;
                 }
                 catch { }
             }
@@ -145,7 +145,7 @@ namespace Dofus210Launcher
             try
             {
                 Directory.CreateDirectory(DataDir);
-                var cle = new System.Collections.Generic.List<string>
+                var lines = new System.Collections.Generic.List<string>
                 {
                     "# Reglages personnels du launcher Dofus 2.10",
                     "SwitchKey=" + SwitchKey,
@@ -153,8 +153,8 @@ namespace Dofus210Launcher
                     "NamesKey=" + NamesKey,
                     "NoDeathAnim=" + (NoDeathAnim ? "1" : "0")
                 };
-                if (Path.IsPathRooted(ClientExe)) cle.Add("ClientExe=" + ClientExe);
-                File.WriteAllLines(UserFile, cle.ToArray());
+                if (Path.IsPathRooted(ClientExe)) lines.Add("ClientExe=" + ClientExe);
+                File.WriteAllLines(UserFile, lines.ToArray());
             }
             catch { }
         }
@@ -242,13 +242,13 @@ namespace Dofus210Launcher
             {
                 string clientDir = Path.GetDirectoryName(Path.Combine(BaseDir, ClientExe));
                 if (string.IsNullOrEmpty(clientDir) || !Directory.Exists(clientDir)) return;
-                string poseAnims = Path.Combine(clientDir, "bellezo_noanim.txt");
+                string noAnimFile = Path.Combine(clientDir, "bellezo_noanim.txt");
                 if (NoDeathAnim)
                 {
-                    if (!File.Exists(poseAnims)) File.WriteAllText(poseAnims,
+                    if (!File.Exists(noAnimFile)) File.WriteAllText(noAnimFile,
                         "animations de mort des monstres desactivees\r\n");
                 }
-                else if (File.Exists(poseAnims)) File.Delete(poseAnims);
+                else if (File.Exists(noAnimFile)) File.Delete(noAnimFile);
             }
             catch { }
         }
