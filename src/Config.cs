@@ -56,13 +56,9 @@ namespace Dofus210Launcher
                     "Dofus210Launcher");
             }
         }
-        static string UserFile
+        public static string UserFile
         {
             get { return Path.Combine(DataDir, "parametres.txt"); }
-        }
-        public static string UserFilePath
-        {
-            get { return UserFile; }
         }
 
         public static Config Load()

@@ -9,7 +9,7 @@ namespace Dofus210Launcher.Tests
         static void Reset()
         {
             File.Delete(H.LauncherIni);
-            File.Delete(Config.UserFilePath);
+            File.Delete(Config.UserFile);
         }
 
         [Fact]
@@ -19,7 +19,7 @@ namespace Dofus210Launcher.Tests
             File.WriteAllLines(H.LauncherIni, new[] { "# commentaire", "ServerIp = 127.0.0.9", "LoginPort=4444",
                 "MonsterKey=X", "AuthPort=pas un nombre", "sans egal", "ChooserOk=0.5,0.25", "HerosExe=none" });
             Directory.CreateDirectory(Config.DataDir);
-            File.WriteAllLines(Config.UserFilePath, new[] { "MonsterKey=F2", "NoDeathAnim=true" });
+            File.WriteAllLines(Config.UserFile, new[] { "MonsterKey=F2", "NoDeathAnim=true" });
             Config c = Config.Load();
             Assert.Equal("127.0.0.9", c.ServerIp);
             Assert.Equal(4444, c.LoginPort);

@@ -183,7 +183,7 @@ namespace Dofus210Launcher.Tests
             g.OnLauncherMessage(0, 16008, new byte[] { 0 });
             Assert.False(Config.Load().NoDeathAnim);
             Assert.False(File.Exists(option));
-            File.Delete(Config.UserFilePath);
+            File.Delete(Config.UserFile);
             g.Show();
             g.Close();
         }
