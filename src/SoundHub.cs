@@ -46,8 +46,7 @@ namespace Dofus210Launcher {
                         } else clients.Add(s);
                     }
                     Log.Write("connexion.log", "son : " + (isReg ? "Reg" : "client") + " connecte");
-                    Socket ss = s;
-                    new Thread(delegate() { Pump(ss, isReg); }) { IsBackground = true }.Start();
+                    new Thread(delegate() { Pump(s, isReg); }) { IsBackground = true }.Start();
                 }
             }) { IsBackground = true }.Start();
             return l;
@@ -62,8 +61,7 @@ namespace Dofus210Launcher {
                     Buffer.BlockCopy(buf, 0, copy, 0, n);
                     lock (sync) {
                         if (isReg) {
-                            Socket[] cs = clients.ToArray();
-                            foreach (Socket c in cs) { try { c.Send(copy); } catch { clients.Remove(c); } }
+                            foreach (Socket c in clients.ToArray()) { try { c.Send(copy); } catch { clients.Remove(c); } }
                         } else if (reg != null && reg.Connected) {
                             try { reg.Send(copy); } catch { reg.Close(); reg = null; }
                         } else if (pending.Count < 2000) {
