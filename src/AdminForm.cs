@@ -27,7 +27,7 @@ namespace Dofus210Launcher {
             ClientSize = new Size(620, 560);
             ShowInTaskbar = false;
 
-            Label l0 = new Label { Text = "Rechercher un equipement :", Dock = DockStyle.Top, Height = 20, ForeColor = Brown };
+            Label searchLabel = new Label { Text = "Rechercher un equipement :", Dock = DockStyle.Top, Height = 20, ForeColor = Brown };
             search.Dock = DockStyle.Top;
             list.Dock = DockStyle.Fill; list.View = View.Details; list.FullRowSelect = true;
             list.HideSelection = false; list.MultiSelect = false;
@@ -48,7 +48,7 @@ namespace Dofus210Launcher {
             status.Dock = DockStyle.Bottom; status.Height = 22; status.ForeColor = Brown;
 
             // Comme dans le bestiaire : la liste (Fill) d'abord, le titre en dernier, tout en haut.
-            Controls.Add(list); Controls.Add(search); Controls.Add(l0);
+            Controls.Add(list); Controls.Add(search); Controls.Add(searchLabel);
             Controls.Add(status); Controls.Add(bar);
 
             // Le filtre par nom tourne sur la liste deja recue, a chaque touche.

@@ -48,7 +48,7 @@ namespace Dofus210Launcher {
 
             // Panneau gauche : recherche + famille + liste
             Panel left = new Panel { Dock = DockStyle.Left, Width = 340, Padding = new Padding(8) };
-            Label l0 = new Label { Text = "Rechercher :", Dock = DockStyle.Top, Height = 20, ForeColor = Brown };
+            Label searchLabel = new Label { Text = "Rechercher :", Dock = DockStyle.Top, Height = 20, ForeColor = Brown };
             modeBox.Dock = DockStyle.Top; modeBox.DropDownStyle = ComboBoxStyle.DropDownList;
             modeBox.Items.Add("Par monstre"); modeBox.Items.Add("Par objet (qui le laisse tomber ?)");
             modeBox.SelectedIndex = 0;
@@ -60,7 +60,7 @@ namespace Dofus210Launcher {
             // Docked controls added later sit above earlier ones, so the Fill list goes first and
             // takes the remaining space, and the label goes last, at the very top.
             left.Controls.Add(list); left.Controls.Add(raceBox); left.Controls.Add(search);
-            left.Controls.Add(modeBox); left.Controls.Add(l0);
+            left.Controls.Add(modeBox); left.Controls.Add(searchLabel);
 
             // Panneau droit : fiche du monstre
             Panel right = new Panel { Dock = DockStyle.Fill, Padding = new Padding(8) };
@@ -75,7 +75,7 @@ namespace Dofus210Launcher {
             body.RowStyles.Add(new RowStyle(SizeType.Percent, 45));
             body.RowStyles.Add(new RowStyle(SizeType.Absolute, 22));
             body.RowStyles.Add(new RowStyle(SizeType.Percent, 25));
-            Func<string, Label> sh = delegate(string x) { return new Label { Text = x, Dock = DockStyle.Fill, ForeColor = Brown, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold) }; };
+            Func<string, Label> sectionTitle = delegate(string x) { return new Label { Text = x, Dock = DockStyle.Fill, ForeColor = Brown, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold) }; };
             foreach (ListView lv in new[] { grades, drops, zonesList }) {
                 lv.Dock = DockStyle.Fill; lv.View = View.Details; lv.FullRowSelect = true; lv.BackColor = Card;
             }
@@ -86,11 +86,11 @@ namespace Dofus210Launcher {
             drops.Columns.Add("Grade 4", 62); drops.Columns.Add("Grade 5", 62);
             drops.Columns.Add("Prospection", 80); drops.Columns.Add("Max", 45);
             zonesList.Columns.Add("Zone", 600);
-            body.Controls.Add(sh("Caracteristiques par grade"), 0, 0);
+            body.Controls.Add(sectionTitle("Caracteristiques par grade"), 0, 0);
             body.Controls.Add(grades, 0, 1);
-            body.Controls.Add(sh("Butin (chance en %)"), 0, 2);
+            body.Controls.Add(sectionTitle("Butin (chance en %)"), 0, 2);
             body.Controls.Add(drops, 0, 3);
-            body.Controls.Add(sh("Localisation"), 0, 4);
+            body.Controls.Add(sectionTitle("Localisation"), 0, 4);
             body.Controls.Add(zonesList, 0, 5);
             right.Controls.Add(body);
             right.Controls.Add(head);
